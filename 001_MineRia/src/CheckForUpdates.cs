@@ -21,7 +21,7 @@ namespace MineRia {
         /// API Uri. Adding {0} in the string makes it positional arguments in a format string.
         /// param {0} product: Name of product up to caller to make sure they got case correct
         /// </summary>
-        private const string URL = "http://api.updates.example/productinfo/{0}";
+        public static string URL = "http://api.updates.example/productinfo/{0}";
 
         /// <summary>
         /// Do the webrequest to get the json response. Exceptions are passed on to the caller.

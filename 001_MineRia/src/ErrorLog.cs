@@ -96,7 +96,7 @@ namespace MineRia {
                 if (!Directory.Exists(dir)) {
                     Directory.CreateDirectory(dir);
                 }
-                string logFile = makeLogFileName();
+                string logFile = Path.Combine(dir, makeLogFileName());
                 if (m_writer == null) {
                     m_writer = new StreamWriter(Path.Combine(dir, logFile), true);
                     m_logFile = logFile;
@@ -143,7 +143,7 @@ namespace MineRia {
                 if (!Directory.Exists(dir)) {
                     Directory.CreateDirectory(dir);
                 }
-                string logFile = makeLogFileName();
+                string logFile = Path.Combine(dir, makeLogFileName());
                 if (m_writer == null) {
                     m_writer = new StreamWriter(Path.Combine(dir, logFile), false);
                     m_logFile = logFile;
@@ -566,7 +566,7 @@ namespace MineRia {
             }
             if (msg1.CC.Count == msg2.CC.Count) {
                 if (msg1.CC.Count > 0) {
-                    for (int i = 0; i < msg1.To.Count; i++) { // Check if any pair of array values are not equal.
+                    for (int i = 0; i < msg1.CC.Count; i++) { // Check if any pair of array values are not equal.
                         if (msg1.CC[i].Address != msg2.CC[i].Address) {
                             return false;
                         }

@@ -58,7 +58,7 @@ namespace ReaderUtils
                 String address = FlowServer.TrimEnd('/');
                 if (!FlowServer.StartsWith("http://") && !FlowServer.StartsWith("https://"))
                 {
-                    address = $"http://{FlowServer}";
+                    address = $"http://{address}";
                 }
                 // The https form is probed only when the plain probe returns false. The result is
                 // true if either probe ends on an https URI or gets a Location header pointing to

@@ -14,9 +14,9 @@ namespace ReaderUtils
 	public class GeoCode
 	{
 
-		private static readonly string ApiKey = "YOUR_GOOGLE_API_KEY";
-		private static readonly string GoogleGeoURL = "https://maps.googleapis.com/maps/api/geocode/json?address={0}&key={1}";
-		private static readonly string GoogleGeoReverseURL = "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&key={2}";
+		public static string ApiKey = "YOUR_GOOGLE_API_KEY";
+		public static string GoogleGeoURL = "https://maps.googleapis.com/maps/api/geocode/json?address={0}&key={1}";
+		public static string GoogleGeoReverseURL = "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&key={2}";
 
 		/// <summary>
 		/// Blank text returns an empty list without making a request. Network failures also give an

@@ -124,11 +124,12 @@ namespace MineRia.Net
             });
             this.connections.Clear();
 
-            if (this.mthrServer == null)
+            var thread = this.mthrServer;
+            if (thread == null)
                 return false;
 
             this.abortEvent.Set();
-            this.mthrServer.Join();
+            thread.Join();
             this.CleanupThread();
             return true;
         }
@@ -379,12 +380,12 @@ namespace MineRia.Net
                 c.Disconnected += delegate(object s, DisconnectedEventArgs e)
                 {
                     ErrorLog.Log(ErrorLogType.eDebug, "BLTcpClient.Disconnected event called!");
-                    if (Disconnected != null)
-                        Disconnected(this, new DisconnectedEventArgs { Client = c });
                     var r = connections.FirstOrDefault(x => x.Client == c.Client);
                     if (r != null)
                     {
                         connections.Remove(r);
+                        if (Disconnected != null)
+                            Disconnected(this, new DisconnectedEventArgs { Client = c });
                         r.Dispose();
                     }
                 };
