@@ -19,15 +19,6 @@ namespace Tests
             return new MySqlDbHelper(TestDb.Server, port, TestDb.Name, TestDb.User, password);
         }
 
-        static int ClosedPort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static string[] StatusRow(string module)
         {
             using (var conn = new MySqlConnection(TestDb.ConnectionString))
@@ -169,7 +160,7 @@ namespace Tests
             Assert.Null(Helper(password: " ").ConnectionString);
             Assert.Null(new MySqlDbHelper("", "3306", TestDb.Name, TestDb.User, TestDb.Password).ConnectionString);
 
-            var closed = Helper(port: ClosedPort().ToString());
+            var closed = Helper(port: TcpTests.FreePort().ToString());
             var watch = Stopwatch.StartNew();
             var conn = closed.GetConnection(2, 1);
             Assert.Equal(ConnectionState.Closed, conn.State);

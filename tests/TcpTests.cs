@@ -19,7 +19,7 @@ namespace Tests
             public int Number;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
