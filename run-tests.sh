@@ -9,6 +9,7 @@ export PATH="$PWD/stubs:$PATH"   # stubs/notepad.exe, the stand-in that ErrorLog
 need=""
 command -v mono >/dev/null || need="$need mono-complete"
 command -v mysqld_safe >/dev/null || need="$need mariadb-server"
+command -v openssl >/dev/null || need="$need openssl"
 /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || need="$need python3-aiosmtpd"
 if [ -n "$need" ]; then
     apt-get update

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using MineRia;
@@ -108,10 +112,15 @@ namespace Tests
                 {
                     Assert.True(connected.WaitOne(5000));
                     Assert.True(server.SendAll("abc", Encoding.UTF8));
-                    var expected = new byte[10 + 8 + 3];
-                    Encoding.UTF8.GetBytes("<SelveTra>").CopyTo(expected, 0);
-                    BitConverter.GetBytes(3L).CopyTo(expected, 10);
-                    Encoding.UTF8.GetBytes("abc").CopyTo(expected, 18);
+                    Assert.True(server.SendAll(Encoding.UTF8.GetBytes("xabc"), 1));
+                    Assert.True(server.SendAll(Encoding.UTF8.GetBytes("abcd"), 0, 3));
+                    var expected = new byte[3 * 21];
+                    for (int i = 0; i < expected.Length; i += 21)
+                    {
+                        Encoding.UTF8.GetBytes("<SelveTra>").CopyTo(expected, i);
+                        BitConverter.GetBytes(3L).CopyTo(expected, i + 10);
+                        Encoding.UTF8.GetBytes("abc").CopyTo(expected, i + 18);
+                    }
 
                     var got = new byte[expected.Length];
                     var stream = raw.GetStream();
@@ -190,6 +199,113 @@ namespace Tests
             Assert.False(client.Connect("127.0.0.1", FreePort()));
             Assert.StartsWith("Connect failed - ", client.LastError);
             Assert.False(client.IsConnected);
+            Assert.False(client.Connect("no-such-host.invalid", 80));
+            Assert.StartsWith("Connect failed - ", client.LastError);
+        }
+
+        [Fact]
+        public void ClientsComeAndGoWhileTheServerSendsToAll()
+        {
+            int port = FreePort();
+            using (var server = new BLTcpServer(port))
+            {
+                Assert.True(server.Start());
+                var churn = new Thread(() =>
+                {
+                    try
+                    {
+                        for (int i = 0; i < 100; i++)
+                            using (new TcpClient("127.0.0.1", port)) Thread.Sleep(2);
+                    }
+                    catch (SocketException) { }
+                });
+                churn.Start();
+                while (churn.IsAlive)
+                    server.SendAll("ping", Encoding.UTF8);
+            }
+        }
+
+        [Fact]
+        public void UdpClientSendsAndConnectsAgainAfterDisconnect()
+        {
+            using (var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int port = ((IPEndPoint)server.Client.LocalEndPoint).Port;
+                server.Client.ReceiveTimeout = 5000;
+                var client = new BLUdpClient();
+                for (byte i = 0; i < 2; i++)
+                {
+                    Assert.True(client.Connect("127.0.0.1", port), client.LastError);
+                    Assert.True(client.Send(new byte[] { 7, i }), client.LastError);
+                    IPEndPoint from = null;
+                    Assert.Equal(new byte[] { 7, i }, server.Receive(ref from));
+                    client.Disconnect();
+                    Assert.False(client.IsConnected);
+                }
+            }
+        }
+
+        static string OpenSsl(string dir, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, output);
+            return output.Trim();
+        }
+
+        [Fact]
+        public void LoginOverTlsToAServerWhoseCertificateNamesTheHost()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=localhost");
+            OpenSsl(dir, "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            var cert = new X509Certificate2(Path.Combine(dir, "cert.pfx"), "");
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var login = new BlockingCollection<string>();
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    using (var tcp = listener.AcceptTcpClient())
+                    using (var ssl = new SslStream(tcp.GetStream()))
+                    {
+                        ssl.AuthenticateAsServer(cert);
+                        var reader = new StreamReader(ssl, Encoding.ASCII);
+                        ssl.Write(Encoding.ASCII.GetBytes("220 welcome\r\n"));
+                        foreach (var answer in new[] { "331 user ok\r\n", "230 logged in\r\n", "" })
+                        {
+                            login.Add(reader.ReadLine());
+                            ssl.Write(Encoding.ASCII.GetBytes(answer));
+                        }
+                    }
+                }
+                catch (IOException) { }
+            });
+            server.IsBackground = true;
+            server.Start();
+
+            // The certificate is self-signed: Mono trusts it for this test only, by its subject hash.
+            var hash = OpenSsl(dir, "x509 -hash -noout -in cert.pem");
+            var trust = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust")).FullName;
+            var trusted = Path.Combine(trust, hash + ".0");
+            File.Copy(Path.Combine(dir, "cert.pem"), trusted, true);
+            try
+            {
+                var client = new BLTcpClient { Username = "flow", Password = "secret" };
+                client.DataAvailable += (s, e) => { };
+                Assert.True(client.Connect("localhost", port), client.LastError);
+                Assert.True(client.Send("bye\r\n", Encoding.ASCII));
+                Assert.Equal(new[] { "USER flow", "PASS secret", "bye" }, new[] { Take(login), Take(login), Take(login) });
+            }
+            finally
+            {
+                File.Delete(trusted);
+                listener.Stop();
+            }
         }
     }
 }

@@ -21,7 +21,7 @@ namespace MineRia {
         /// API Uri. Adding {0} in the string makes it positional arguments in a format string.
         /// param {0} product: Name of product up to caller to make sure they got case correct
         /// </summary>
-        public static string URL = "http://api.updates.example/productinfo/{0}";
+        public static string URL = "https://api.updates.example/productinfo/{0}";
 
         /// <summary>
         /// Do the webrequest to get the json response. Exceptions are passed on to the caller.
@@ -150,7 +150,11 @@ namespace MineRia {
         private static async Task<string> DownloadDataAsync(string product) {
             WebRequest myWebRequest = WebRequest.Create(string.Format(URL, Uri.EscapeDataString(product)));
             myWebRequest.Timeout = 10000;
-            using (WebResponse myWebResponse = await myWebRequest.GetResponseAsync().ConfigureAwait(false))
+            // Timeout applies only to GetResponse, so the asynchronous request is aborted by hand.
+            Task<WebResponse> responseTask = myWebRequest.GetResponseAsync();
+            if (await Task.WhenAny(responseTask, Task.Delay(myWebRequest.Timeout)).ConfigureAwait(false) != responseTask)
+                myWebRequest.Abort();
+            using (WebResponse myWebResponse = await responseTask.ConfigureAwait(false))
             using (var stream = myWebResponse.GetResponseStream())
             using (var reader = new StreamReader(stream, Encoding.UTF8)) {
                 return reader.ReadToEnd();

@@ -171,7 +171,7 @@ namespace MineRia {
         public static void ShowCurrentLog() {
             try {
                 string dir = LogFolder;
-                string logFile = dir + makeLogFileName();
+                string logFile = Path.Combine(dir, makeLogFileName());
                 if (File.Exists(logFile)) {
                     System.Diagnostics.Process.Start("notepad.exe", logFile);
                 } else {
@@ -196,7 +196,7 @@ namespace MineRia {
         public static void ShowCurrentLogInDefaultEditor() {
             try {
                 string dir = LogFolder;
-                string logFile = dir + makeLogFileName();
+                string logFile = Path.Combine(dir, makeLogFileName());
                 if (File.Exists(logFile)) {
                     System.Diagnostics.Process.Start(logFile);
                 } else {
@@ -612,9 +612,10 @@ namespace MineRia {
                     bool bFail = false;
                     string strErrMsg = string.Empty;
                     try {
-                        SmtpClient smtpLocal = new SmtpClient(m_strSMTPServer);
-                        smtpLocal.Credentials = m_smtpCredentials;
-                        smtpLocal.Send(msgLocal);
+                        using (SmtpClient smtpLocal = new SmtpClient(m_strSMTPServer)) {
+                            smtpLocal.Credentials = m_smtpCredentials;
+                            smtpLocal.Send(msgLocal);
+                        }
                     }
                     catch (SmtpFailedRecipientsException ex) {
                         strErrMsg = "SMTP Error: Unable to email log message - " + ex.Message;
@@ -631,11 +632,13 @@ namespace MineRia {
                         if (m_nEmailErrCount > 1000) {
                             m_nEmailErrCount = 1;
                         }
-                        createLogFile();
-                        if (m_writer != null) {
-                            strErrMsg = DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToString("H:mm:ss") + " " + strErrMsg;
-                            m_writer.WriteLine(strErrMsg);
-                            m_writer.Flush();
+                        lock (m_msgsList.SyncRoot) { // the writer is shared with Log
+                            createLogFile();
+                            if (m_writer != null) {
+                                strErrMsg = DateTime.Today.ToShortDateString() + " " + DateTime.Now.ToString("H:mm:ss") + " " + strErrMsg;
+                                m_writer.WriteLine(strErrMsg);
+                                m_writer.Flush();
+                            }
                         }
                     }
                 } else {
@@ -645,7 +648,11 @@ namespace MineRia {
         }
 
         private static void bkwkr_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-            
+            lock (m_smtpList.SyncRoot) { // a message queued as the worker was finishing
+                if (m_smtpList.Count > 0 && m_bkwrMail != null && !m_bkwrMail.IsBusy) {
+                    m_bkwrMail.RunWorkerAsync();
+                }
+            }
         }
 
         /// <summary>
@@ -657,9 +664,9 @@ namespace MineRia {
             if (m_bkwrMail != null) {
                 lock (m_smtpList.SyncRoot) {
                     m_smtpList.Add(msg);
-                }
-                if (!m_bkwrMail.IsBusy) { // Send it out, else it will be picked up automatically
-                    m_bkwrMail.RunWorkerAsync();
+                    if (!m_bkwrMail.IsBusy) { // Send it out, else it will be picked up automatically
+                        m_bkwrMail.RunWorkerAsync();
+                    }
                 }
             }
         }
@@ -739,7 +746,8 @@ namespace MineRia {
                     });
                 }
                 System.Threading.ThreadPool.QueueUserWorkItem((x) => {
-                    if (System.Threading.Monitor.TryEnter(sendMutex, 0)) {
+                    // checked again after the flusher lets go, so a message added just then is sent too
+                    while (MessageQueue.Count > 0 && System.Threading.Monitor.TryEnter(sendMutex, 0)) {
                         try {
                             while (true) {
                                 List<LogEntry> sendMessages = null;

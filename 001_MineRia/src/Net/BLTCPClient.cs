@@ -108,12 +108,17 @@ namespace MineRia.Net
         private void StopReadThread()
         {
             ErrorLog.Log(ErrorLogType.eDebug, "BLTcpClient.StopReadThread", "Function called.");
-            if (this.readThread != null)
+            var thread = this.readThread;
+            if (thread != null)
             {
-                this.abortEvent.Set();
-                if (this.readThread != Thread.CurrentThread)
+                lock (this.receiveLock)
                 {
-                    this.readThread.Join();
+                    if (this.abortEvent != null)
+                        this.abortEvent.Set();
+                }
+                if (thread != Thread.CurrentThread)
+                {
+                    thread.Join();
                     OnReadCompletion();
                 }
             }
@@ -121,11 +126,14 @@ namespace MineRia.Net
 
         private void OnReadCompletion()
         {
-            this.readThread = null;
-            if (this.abortEvent != null)
+            lock (this.receiveLock)
             {
-                this.abortEvent.Close();
-                this.abortEvent = null;
+                this.readThread = null;
+                if (this.abortEvent != null)
+                {
+                    this.abortEvent.Close();
+                    this.abortEvent = null;
+                }
             }
         }
         #endregion
@@ -234,10 +242,10 @@ namespace MineRia.Net
 
         public override bool Connect(string hostName, int port)
         {
-            string finalHost = ResolveHost(hostName);
-
             ErrorLog.Log(ErrorLogType.eDebug, "BLTcpClient.Connect", "Function called.");
             this.LastError = "";
+            if (this.Client != null && !this.IsConnected)
+                StopReadThread(); // its read thread closes a dropped client; wait for that
             if (this.Client == null)
                 CreateNewClient();
 
@@ -245,6 +253,7 @@ namespace MineRia.Net
             {
                 try
                 {
+                    string finalHost = ResolveHost(hostName);
                     IPAddress ipAddress;
                     if (!IPAddress.TryParse(hostName, out ipAddress))
                     {
@@ -279,23 +288,27 @@ namespace MineRia.Net
                         }
                         else
                         {
-                            sslStream = new SslStream(this.Client.GetStream());
-                            string targetHost = ipAddress.ToString();
-                            sslStream.AuthenticateAsClient(targetHost);
-                            byte[] buffer = new byte[2048];
-                            // Read Welcome
-                            var n = sslStream.Read(buffer, 0, buffer.Length);
-                            Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
-                            // User
-                            sslStream.Write(System.Text.Encoding.ASCII.GetBytes(String.Format("USER {0}\r\n", Username)));
-                            // Read User Response
-                            n = sslStream.Read(buffer, 0, buffer.Length);
-                            Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
-                            // Password
-                            sslStream.Write(System.Text.Encoding.ASCII.GetBytes(String.Format("PASS {0}\r\n", Password)));
-                            // Read Password Response
-                            n = sslStream.Read(buffer, 0, buffer.Length);
-                            Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
+                            // The read thread waits on receiveLock until the login exchange is done.
+                            lock (this.receiveLock)
+                            {
+                                sslStream = new SslStream(this.Client.GetStream());
+                                string targetHost = hostName;
+                                sslStream.AuthenticateAsClient(targetHost);
+                                byte[] buffer = new byte[2048];
+                                // Read Welcome
+                                var n = sslStream.Read(buffer, 0, buffer.Length);
+                                Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
+                                // User
+                                sslStream.Write(System.Text.Encoding.ASCII.GetBytes(String.Format("USER {0}\r\n", Username)));
+                                // Read User Response
+                                n = sslStream.Read(buffer, 0, buffer.Length);
+                                Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
+                                // Password
+                                sslStream.Write(System.Text.Encoding.ASCII.GetBytes(String.Format("PASS {0}\r\n", Password)));
+                                // Read Password Response
+                                n = sslStream.Read(buffer, 0, buffer.Length);
+                                Debug.WriteLine(System.Text.Encoding.ASCII.GetString(buffer, 0, n));
+                            }
                         }
 
                         this.Host = hostName;
@@ -393,37 +406,40 @@ namespace MineRia.Net
             {
                 do
                 {
-                    var tcpClient = this.Client;
-                    if (tcpClient != null && tcpClient.Connected && tcpClient.Client.Poll(1, SelectMode.SelectRead) && tcpClient.Client.Available == 0)
+                    lock (this.receiveLock)
                     {
-                        break;
-                    }
-
-                    if (tcpClient != null && tcpClient.Connected && tcpClient.Client.Available > 0)
-                    {
-                        var nStream = this.GetStream();
-                        if (DataAvailable != null)
+                        var tcpClient = this.Client;
+                        if (tcpClient != null && tcpClient.Connected && tcpClient.Client.Poll(1, SelectMode.SelectRead) && tcpClient.Client.Available == 0)
                         {
-                            if (ReceiveBinaryDataObjects)
+                            break;
+                        }
+
+                        if (tcpClient != null && tcpClient.Connected && tcpClient.Client.Available > 0)
+                        {
+                            var nStream = this.GetStream();
+                            if (DataAvailable != null)
                             {
-                                BinaryFormatter formatter = new BinaryFormatter();
-                                if (formatter != null)
+                                if (ReceiveBinaryDataObjects)
                                 {
-                                    var result = formatter.Deserialize(nStream);
-                                    if (result != null)
+                                    BinaryFormatter formatter = new BinaryFormatter();
+                                    if (formatter != null)
                                     {
-                                        this.DataAvailable(this, new DataAvailableEventArgs { Object = result });
+                                        var result = formatter.Deserialize(nStream);
+                                        if (result != null)
+                                        {
+                                            this.DataAvailable(this, new DataAvailableEventArgs { Object = result });
+                                        }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                int n = nStream.Read(buffer, 0, buffer.Length);
-                                if (n > 0)
+                                else
                                 {
-                                    var data = new byte[n];
-                                    Array.Copy(buffer, data, n);
-                                    this.DataAvailable(this, new DataAvailableEventArgs { Data = data });
+                                    int n = nStream.Read(buffer, 0, buffer.Length);
+                                    if (n > 0)
+                                    {
+                                        var data = new byte[n];
+                                        Array.Copy(buffer, data, n);
+                                        this.DataAvailable(this, new DataAvailableEventArgs { Data = data });
+                                    }
                                 }
                             }
                         }

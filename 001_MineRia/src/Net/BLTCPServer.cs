@@ -117,18 +117,27 @@ namespace MineRia.Net
         /// <returns></returns>
         public bool Stop()
         {
-            this.connections.ForEach(x =>
+            List<BLTcpClient> clients;
+            lock (this.connections)
+            {
+                clients = this.connections.ToList();
+                this.connections.Clear();
+            }
+            clients.ForEach(x =>
             {
                 if (x.IsConnected)
                     x.Disconnect(false);
             });
-            this.connections.Clear();
 
             var thread = this.mthrServer;
             if (thread == null)
                 return false;
 
-            this.abortEvent.Set();
+            lock (this.hListenStarted)
+            {
+                if (this.abortEvent != null)
+                    this.abortEvent.Set();
+            }
             thread.Join();
             this.CleanupThread();
             return true;
@@ -136,15 +145,24 @@ namespace MineRia.Net
 
         private void CleanupThread()
         {
-            this.mthrServer = null;
-            if (this.abortEvent != null)
+            lock (this.hListenStarted)
             {
-                this.abortEvent.Close();
-                this.abortEvent = null;
+                this.mthrServer = null;
+                if (this.abortEvent != null)
+                {
+                    this.abortEvent.Close();
+                    this.abortEvent = null;
+                }
             }
         }
 
         #region Sending Data
+        private List<BLTcpClient> Snapshot()
+        {
+            lock (this.connections)
+                return this.connections.ToList();
+        }
+
         /// <summary>
         /// Sends data to all connected clients.  This method uses the UTF8 text encoding
         /// to convert the data string to byte array as well as to prefix it with the
@@ -155,7 +173,7 @@ namespace MineRia.Net
         public bool SendAll(String data, Encoding encoding)
         {
             bool result = true;
-            foreach (var c in this.connections)
+            foreach (var c in Snapshot())
             {
                 result = Send(c, data, encoding) & result;
             }
@@ -174,7 +192,7 @@ namespace MineRia.Net
         public bool SendAll(Byte[] data, int offset = 0, int length = -1)
         {
             bool result = true;
-            foreach (var c in this.connections)
+            foreach (var c in Snapshot())
             {
                 result = Send(c, data, offset, length) & result;
             }
@@ -189,7 +207,7 @@ namespace MineRia.Net
         public bool SendAll(Object data)
         {
             bool result = true;
-            foreach (BLTcpClient c in this.connections)
+            foreach (BLTcpClient c in Snapshot())
             {
                 result = Send(c, data) & result;
             }
@@ -270,6 +288,7 @@ namespace MineRia.Net
                 try
                 {
                     NetworkStream nStream = tcpClient.GetStream();
+                    int count = length < 0 ? data.Length - offset : length;
                     if (nStream != null && nStream.CanWrite)
                     {
                         if (!this.SendRawData)
@@ -278,9 +297,9 @@ namespace MineRia.Net
                             {
                                 nStream.Write(Header, 0, Header.Length);
                             }
-                            nStream.Write(BitConverter.GetBytes((Int64)data.Length), 0, 8);
+                            nStream.Write(BitConverter.GetBytes((Int64)count), 0, 8);
                         }
-                        nStream.Write(data, offset, length < 0 ? data.Length : length);
+                        nStream.Write(data, offset, count);
                         result = true;
                     }
                 }
@@ -380,16 +399,22 @@ namespace MineRia.Net
                 c.Disconnected += delegate(object s, DisconnectedEventArgs e)
                 {
                     ErrorLog.Log(ErrorLogType.eDebug, "BLTcpClient.Disconnected event called!");
-                    var r = connections.FirstOrDefault(x => x.Client == c.Client);
+                    BLTcpClient r;
+                    lock (connections)
+                    {
+                        r = connections.FirstOrDefault(x => x.Client == c.Client);
+                        if (r != null)
+                            connections.Remove(r);
+                    }
                     if (r != null)
                     {
-                        connections.Remove(r);
                         if (Disconnected != null)
                             Disconnected(this, new DisconnectedEventArgs { Client = c });
                         r.Dispose();
                     }
                 };
-                connections.Add(c);
+                lock (connections)
+                    connections.Add(c);
 
                 if (Connected != null)
                 {

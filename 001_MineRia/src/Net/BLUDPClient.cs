@@ -153,7 +153,8 @@ namespace MineRia.Net
         public BLUdpClient(string hostName, int port)
             : base(hostName, port)
         {
-            this.udpClient = new UDPClientImpl(this.Host, this.Port);
+            if (this.udpClient == null)
+                this.udpClient = new UDPClientImpl(this.Host, this.Port);
             this.udpClient.SendTimeout = this.SendTimeout;
             this.udpClient.ReceiveTimeout = this.ReceiveTimeout;
         }
@@ -235,6 +236,8 @@ namespace MineRia.Net
         public override bool Connect(string hostName, int port)
         {
             this.LastError = "";
+            if (this.udpClient == null)
+                this.udpClient = new UDPClientImpl();
             if (this.udpClient != null)
             {
                 try
@@ -253,8 +256,7 @@ namespace MineRia.Net
                         // Endpoint for sending data
                         this.endpoint = new IPEndPoint(ipAddress, port);
                     }
-                    
-                    this.udpClient = new UDPClientImpl(port);
+
                     this.udpClient.Connect(this.endpoint);
                     if (this.udpClient.Connected)
                     {
@@ -279,7 +281,7 @@ namespace MineRia.Net
                 this.LastError = "";
                 if (this.IsConnected)
                 {
-                    int bytesWritten = this.udpClient.Send(data, data.Length, endpoint);
+                    int bytesWritten = this.udpClient.Send(data, data.Length);
                     if (bytesWritten == data.Length)
                     {
                         return true;
