@@ -2,7 +2,8 @@
 // this machine only:
 //  - the product updates service (CheckForUpdates): GET /productinfo/{product}, from data/products.json;
 //  - the geocoding service (GeoCode): /geocode/json?address=TEXT or ?latlng=LAT,LNG, from data/places.json;
-//  - the FlowCode app's RemotePreferences WCF service (FlowConnect), from data/preferences.json.
+//  - the FlowCode app's RemotePreferences WCF service (FlowConnect), from data/preferences.json,
+//    and under /noport the same preferences with no DBPort value.
 // Usage: Stubs.exe HTTP_PORT WCF_PORT (both served on 127.0.0.1).
 using System;
 using System.Globalization;
@@ -25,6 +26,17 @@ namespace Stubs
         }
     }
 
+    public class RemotePreferencesWithoutPortService : IRemotePreferences
+    {
+        public RemotePreferenceItem[] GetPreferenceKeys()
+        {
+            var items = new RemotePreferencesService().GetPreferenceKeys();
+            foreach (var item in items.Where(x => x.KeyName == "DBPort"))
+                item.KeyValue = null;
+            return items;
+        }
+    }
+
     public static class Program
     {
         public static string ReadData(string name)
@@ -41,6 +53,10 @@ namespace Stubs
                 new Uri($"http://127.0.0.1:{wcfPort}/FlowCode/Preferences/RemotePreferences.svc"));
             host.AddServiceEndpoint(typeof(IRemotePreferences), new BasicHttpBinding(), "");
             host.Open();
+            var noPort = new ServiceHost(typeof(RemotePreferencesWithoutPortService),
+                new Uri($"http://127.0.0.1:{wcfPort}/noport/FlowCode/Preferences/RemotePreferences.svc"));
+            noPort.AddServiceEndpoint(typeof(IRemotePreferences), new BasicHttpBinding(), "");
+            noPort.Open();
 
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{httpPort}/");

@@ -58,6 +58,37 @@ namespace Tests
             Assert.False(status.HeartBeat(true, "x", 5));
             Assert.Equal("Database not setup", status.errMsg);
             Assert.False(new AgentStatus().HeartBeat(true, "x", 5));
+
+            var proxy = Forward(TestDb.Port);
+            var lost = new AgentStatus($"Server=127.0.0.1;Port={((IPEndPoint)proxy.LocalEndpoint).Port};Database={TestDb.Name};User ID={TestDb.User};Password={TestDb.Password};Pooling=false");
+            Assert.Equal("", lost.errMsg);
+            proxy.Stop();
+            Assert.False(lost.HeartBeat(true, "x", 5));
+            Assert.StartsWith("Error connecting to the database", lost.errMsg);
+        }
+
+        /// <summary>
+        /// Forwards the connections made to the listener it returns to the given port until it is stopped.
+        /// </summary>
+        static TcpListener Forward(int toPort)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var a = await listener.AcceptTcpClientAsync();
+                        var b = new TcpClient("127.0.0.1", toPort);
+                        var up = a.GetStream().CopyToAsync(b.GetStream());
+                        var down = b.GetStream().CopyToAsync(a.GetStream());
+                    }
+                }
+                catch (Exception) { } // stopped
+            });
+            return listener;
         }
 
         [Fact]
@@ -121,6 +152,10 @@ namespace Tests
             Assert.Equal("", err);
             Assert.False(ContentGroups.ValidateFlowCredentials(TestDb.Server, TestDb.Name, TestDb.Port, TestDb.User, "bad db password", "global", TestDb.FlowPassword, out err));
             Assert.Contains("ConnectionString used", err);
+            Assert.DoesNotContain("bad db password", err);
+            Assert.False(ContentGroups.ValidateFlowCredentials(TestDb.Server, TestDb.Name, TestDb.Port, TestDb.User, TestDb.Password, "global", TestDb.FlowPassword, "Pooling", out err));
+            Assert.Contains("Server=127.0.0.1", err);
+            Assert.DoesNotContain(TestDb.Password, err);
         }
 
         [Fact]
@@ -162,11 +197,9 @@ namespace Tests
 
             var closed = Helper(port: TcpTests.FreePort().ToString());
             var watch = Stopwatch.StartNew();
-            var conn = closed.GetConnection(2, 1);
-            Assert.Equal(ConnectionState.Closed, conn.State);
+            Assert.Throws<InvalidOperationException>(() => closed.GetConnection(2, 1));
             Assert.InRange(watch.ElapsedMilliseconds, 900, 20000);
-            conn = await closed.GetConnectionAsync(1, 1);
-            Assert.Equal(ConnectionState.Closed, conn.State);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => closed.GetConnectionAsync(1, 1));
         }
 
         [Fact]

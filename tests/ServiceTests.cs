@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using MineRia;
 using ReaderUtils;
@@ -75,6 +77,17 @@ namespace Tests
             Assert.Single(places);
             Assert.Equal("Vermont", places[0].State);
             Assert.Equal("43.2984,-72.4823", places[0].LatLong);
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("Illinois", GeoCode.Search(39.8, -89.6).Single().State);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -109,6 +122,17 @@ namespace Tests
             Dictionary<string, int> groups;
             Assert.True(ContentGroups.GetContentGroups(Flow, "hubuser", TestDb.FlowPassword, out groups));
             Assert.Equal(new[] { "East", "North" }, new List<string>(groups.Keys).ToArray());
+        }
+
+        [Fact]
+        public void ContentGroupsUseTheDefaultPortWhenThePreferencesGiveNone()
+        {
+            TestDb.AddFlowUsers();
+            string err;
+            Assert.True(ContentGroups.ValidateFlowCredentials(Flow + "/noport", "hubuser", TestDb.FlowPassword, out err), err);
+            Dictionary<string, int> groups;
+            Assert.True(ContentGroups.GetContentGroups(Flow + "/noport", "global", TestDb.FlowPassword, out groups));
+            Assert.Equal(4, groups.Count);
         }
     }
 }

@@ -261,6 +261,11 @@ namespace ReaderUtils
                         
                     }
                 }
+                else
+                {
+                    // DBConnect has put the reason in errMsg
+                    return false;
+                }
             }
             catch (Exception e)
             {

@@ -185,8 +185,9 @@ namespace ReaderUtils
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LastException = ex;
                 IsTableAvailable = false;
             }
             return IsTableAvailable;

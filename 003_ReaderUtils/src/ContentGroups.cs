@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace ReaderUtils
@@ -125,8 +126,8 @@ namespace ReaderUtils
                     dbName = prefList.GetValue("DBName");
                     dbPortStr = prefList.GetValue("DBPort");
 
-                    // A missing port becomes 0, which the builder receives as port 0.
-                    var port = string.IsNullOrEmpty(dbPortStr) ? 0 : Convert.ToInt32(dbPortStr);
+                    // A missing port becomes the default MySQL port, 3306.
+                    var port = string.IsNullOrEmpty(dbPortStr) ? 3306 : Convert.ToInt32(dbPortStr);
 
                     // This return replaces errorMsg, so a preferences error noted above is lost
                     // when it is followed by success.
@@ -179,6 +180,11 @@ namespace ReaderUtils
             return connectionString;
         }
 
+        static string HidePassword(string connectionString)
+        {
+            return Regex.Replace(connectionString ?? "", "(password|pwd)\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^;]*)", "$1=*****", RegexOptions.IgnoreCase);
+        }
+
 
         public static bool ValidateFlowCredentials(string dbServer, string dbName, int dbPort, string dbUser, string dbPassword, string flowUserId, string flowPassword, string dbParams = null)
         {
@@ -211,8 +217,8 @@ namespace ReaderUtils
             }
             catch (Exception ex)
             {
-                // The message includes the full connection string, with the database password.
-                errorMsg = ex.Message + " : [" + connectionString + "]";
+                // The message includes the connection string, with the database password hidden.
+                errorMsg = ex.Message + " : [" + HidePassword(connectionString) + "]";
                 return false;
             }
             return rtn;
@@ -255,7 +261,7 @@ namespace ReaderUtils
             }
             catch (Exception ex)
             {
-                errorMsg = $"{ex.Message} : ConnectionString used: {conn.ConnectionString}";
+                errorMsg = $"{ex.Message} : ConnectionString used: {HidePassword(conn.ConnectionString)}";
                 return false;
             }
             return rtn;
@@ -271,7 +277,7 @@ namespace ReaderUtils
                 {
                     var prefList = flowConnector.GetPreferences();
                     var dbPortStr = prefList.GetValue("DBPort");
-                    int dbPort = string.IsNullOrEmpty(dbPortStr) ? 0 : Convert.ToInt32(dbPortStr);
+                    int dbPort = string.IsNullOrEmpty(dbPortStr) ? 3306 : Convert.ToInt32(dbPortStr);
 
                     return GetContentGroups(prefList.GetValue("DBLocation"), prefList.GetValue("DBName"), dbPort, prefList.GetValue("DBLogin"), prefList.GetValue("DBPassword"),  userid, password, out contentGroups);
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -39,7 +40,7 @@ namespace ReaderUtils
 
 			try
 			{
-				WebClient wc = new WebClient();
+				using (WebClient wc = new WebClient())
 				using (Stream data = await wc.OpenReadTaskAsync(requestUri).ConfigureAwait(false))
 				using (StreamReader reader = new StreamReader(data))
 				{
@@ -71,12 +72,13 @@ namespace ReaderUtils
 
 			try
 			{
-				WebClient wc = new WebClient();
-				var stream = new StreamReader(wc.OpenRead(
-					string.Format(GoogleGeoReverseURL, latitude, longitude, ApiKey)));
-
-				json = stream.ReadToEnd();
-				stream.Close();
+				using (WebClient wc = new WebClient())
+				using (var stream = new StreamReader(wc.OpenRead(
+					string.Format(CultureInfo.InvariantCulture, GoogleGeoReverseURL, latitude, longitude, ApiKey))))
+				{
+					json = stream.ReadToEnd();
+					stream.Close();
+				}
 			}
 			catch (WebException)
 			{

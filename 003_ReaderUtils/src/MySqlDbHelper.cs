@@ -123,9 +123,9 @@ namespace ReaderUtils
 		public MySqlConnection GetConnection(int maxAttempts = 5, int retryDelaySeconds = 10)
 		{
 			var conn = new MySqlConnection(this.ConnectionString);
-			// Blocks the calling thread until all retries finish. The bool result is not checked,
-			// so the connection may come back unopened.
-			OpenConnectionAsync(conn, CancellationToken.None, maxAttempts, retryDelaySeconds).GetAwaiter().GetResult();
+			// Blocks the calling thread until all retries finish.
+			if (!OpenConnectionAsync(conn, CancellationToken.None, maxAttempts, retryDelaySeconds).GetAwaiter().GetResult())
+				throw NotOpened(conn, maxAttempts);
 			return conn;
 		}
 
@@ -135,14 +135,22 @@ namespace ReaderUtils
 		public async Task<MySqlConnection> GetConnectionAsync(int maxAttempts = 5, int retryDelaySeconds = 10)
 		{
 			var conn = new MySqlConnection(this.ConnectionString);
-			await OpenConnectionAsync(conn, CancellationToken.None, maxAttempts, retryDelaySeconds).ConfigureAwait(false);
+			if (!await OpenConnectionAsync(conn, CancellationToken.None, maxAttempts, retryDelaySeconds).ConfigureAwait(false))
+				throw NotOpened(conn, maxAttempts);
 			return conn;
 		}
 		public async Task<MySqlConnection> GetConnectionAsync(CancellationToken cancellationToken, int maxAttempts = 5, int retryDelaySeconds = 10)
 		{
 			var conn = new MySqlConnection(this.ConnectionString);
-			await OpenConnectionAsync(conn, cancellationToken, maxAttempts, retryDelaySeconds).ConfigureAwait(false);
+			if (!await OpenConnectionAsync(conn, cancellationToken, maxAttempts, retryDelaySeconds).ConfigureAwait(false))
+				throw NotOpened(conn, maxAttempts);
 			return conn;
+		}
+
+		private Exception NotOpened(MySqlConnection conn, int maxAttempts)
+		{
+			conn.Dispose();
+			return new InvalidOperationException($"Could not open a connection to {this.MySQLServer} in {maxAttempts} attempts.");
 		}
 
 		/// <summary>
