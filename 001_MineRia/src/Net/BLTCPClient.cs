@@ -244,8 +244,9 @@ namespace MineRia.Net
         {
             ErrorLog.Log(ErrorLogType.eDebug, "BLTcpClient.Connect", "Function called.");
             this.LastError = "";
-            if (this.Client != null && !this.IsConnected)
-                StopReadThread(); // its read thread closes a dropped client; wait for that
+            var previous = this.Client; // its read thread closes a dropped client; wait for that
+            if (previous != null && previous.Client?.Connected != true)
+                StopReadThread();
             if (this.Client == null)
                 CreateNewClient();
 
