@@ -29,7 +29,7 @@ CREATE USER IF NOT EXISTS 'backend'@'127.0.0.1' IDENTIFIED BY 'backend_pw';
 GRANT ALL ON backend_test.* TO 'backend'@'localhost';
 GRANT ALL ON backend_test.* TO 'backend'@'127.0.0.1';
 SQL
-mysql -uroot backend_test < 003_ReaderUtils/schema.sql
+mysql -uroot backend_test < ReaderUtils/schema.sql
 
 dotnet build Backend.sln
 

@@ -3,7 +3,7 @@ using MySqlConnector;
 namespace Tests
 {
     /// <summary>
-    /// The test database that run-tests.sh creates from 003_ReaderUtils/schema.sql.
+    /// The test database that run-tests.sh creates from ReaderUtils/schema.sql.
     /// </summary>
     public static class TestDb
     {
