@@ -29,14 +29,13 @@ namespace MineRia {
         /// <param name="product">the name of the product to request information on</param>
         /// <returns>string containing the Json response</returns>
         private static string GetDownloadString(string product) {
-                var myWebRequest = WebRequest.Create(string.Format(URL, Uri.EscapeDataString(product)));
-        myWebRequest.Timeout = 8000;
+            var myWebRequest = WebRequest.Create(string.Format(URL, Uri.EscapeDataString(product)));
+            myWebRequest.Timeout = 8000;
             using (var myWebResponse = myWebRequest.GetResponse())
             using (var stream = myWebResponse.GetResponseStream())
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-        {
-                    return reader.ReadToEnd();
-                }
+            using (var reader = new StreamReader(stream, Encoding.UTF8)) {
+                return reader.ReadToEnd();
+            }
         }
 
         /// <summary>

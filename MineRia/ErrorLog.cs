@@ -679,37 +679,37 @@ namespace MineRia {
         /// <param name="strMsg"></param>
         /// <returns></returns>
         private static string formLogMessage(ErrorLogType eType, string strMsg) {
-            string strServer = string.Empty;
+            string strType = string.Empty;
             if (eType == ErrorLogType.eError) {
-                strServer = "Error: ";
+                strType = "Error: ";
             }
             else if (eType == ErrorLogType.eWarning) {
-                strServer = "Warning: ";
+                strType = "Warning: ";
             }
             else if (eType == ErrorLogType.ePerformance) {
-                strServer = "Performance: ";
+                strType = "Performance: ";
             }
             else if (eType == ErrorLogType.eException) {
-                strServer = "Exception: ";
+                strType = "Exception: ";
             }
             else if (eType == ErrorLogType.eDebug) {
-                strServer = "Debug: ";
+                strType = "Debug: ";
             }
             else if (eType == ErrorLogType.eInfo) {
-                strServer = "Info: ";
+                strType = "Info: ";
             }
             if (m_bLogThreadInfo) {
                 return string.Format("{0}\t{1}\t{2}\t{3}\t{4}",
                     DateTime.Today.ToShortDateString(),
                     DateTime.Now.ToString(m_strLogTimeFmt),
                     string.Format("Thread Id={0}, Name={1}", Thread.CurrentThread.ManagedThreadId, Thread.CurrentThread.Name),
-                    strServer,
+                    strType,
                     strMsg);
             } else
                 return string.Format("{0}\t{1}\t{2}\t{3}",
                     DateTime.Today.ToShortDateString(),
                     DateTime.Now.ToString(m_strLogTimeFmt),
-                    strServer,
+                    strType,
                     strMsg);
         }
 

@@ -254,7 +254,7 @@ namespace MineRia.Net
             {
                 try
                 {
-                    string finalHost = ResolveHost(hostName);
+                    ResolveHost(hostName); // an unknown host throws here
                     IPAddress ipAddress;
                     if (!IPAddress.TryParse(hostName, out ipAddress))
                     {
@@ -293,8 +293,7 @@ namespace MineRia.Net
                             lock (this.receiveLock)
                             {
                                 sslStream = new SslStream(this.Client.GetStream());
-                                string targetHost = hostName;
-                                sslStream.AuthenticateAsClient(targetHost);
+                                sslStream.AuthenticateAsClient(hostName);
                                 byte[] buffer = new byte[2048];
                                 // Read Welcome
                                 var n = sslStream.Read(buffer, 0, buffer.Length);
@@ -465,9 +464,8 @@ namespace MineRia.Net
                         if (nStream != null)
                             nStream.Close();
                     }
-                    catch (Exception e)
+                    catch
                     {
-                        string x = e.Message;
                     }
                     this.Client.Close();
                     this.Client = null;

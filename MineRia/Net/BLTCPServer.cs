@@ -349,7 +349,6 @@ namespace MineRia.Net
         /// </summary>
         private void Listen()
         {
-            BLTcpClient client = null;
             TcpListener listener = null;
             try
             {
@@ -360,8 +359,7 @@ namespace MineRia.Net
                 this.hListenStarted.Set();
                 while (true)
                 {
-                    if (
-                        this.abortEvent.WaitOne(20))
+                    if (this.abortEvent.WaitOne(20))
                     {
                         break;
                     }
@@ -370,7 +368,7 @@ namespace MineRia.Net
                     {   // new client connection!
                         TcpClient tcpClient = listener.AcceptTcpClient();
                         // set up new BLTcpClient object and invoke the connection event
-                        client = this.ConnectClient(tcpClient);
+                        this.ConnectClient(tcpClient);
                     }
                 }
             }

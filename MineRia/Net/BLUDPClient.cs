@@ -40,17 +40,14 @@ namespace MineRia.Net
             // Send datagram
             Send(dgram, dgram.Length, destEP);
             // Receive datagram
-            Byte[] received = Receive(ref remoteEP);
-            return received;
+            return Receive(ref remoteEP);
         }
 
         public Boolean ReuseAddress
         {
             get
             {
-                Object temp =
-                    Client.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress);
-                return Convert.ToBoolean(temp);
+                return Convert.ToBoolean(Client.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress));
             }
             set
             {
