@@ -194,8 +194,7 @@ namespace ReaderUtils
                     {
                         myReader.Read();
 
-                        int id = myReader.GetInt32(0);
-                        int myId = id;
+                        int myId = myReader.GetInt32(0);
 
                         // Check if there are more than one row, and save the ids of any extras
                         List<int> idList = new List<int>();
@@ -206,8 +205,7 @@ namespace ReaderUtils
                         {
                             if (myReader.IsDBNull(0) == false)
                             {
-                                id = myReader.GetInt32(0);
-                                idList.Add(id);
+                                idList.Add(myReader.GetInt32(0));
                             }
                         }
                         if (myReader.IsClosed == false)

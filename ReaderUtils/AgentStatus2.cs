@@ -101,8 +101,7 @@ namespace ReaderUtils
                 {
                     using (var cmd = new MySqlCommand(sqlFindTable, conn))
                     {
-                        object result1 = cmd.ExecuteScalar();
-                        int isUtilityStatusTableAvailable = Convert.ToInt32(result1);
+                        int isUtilityStatusTableAvailable = Convert.ToInt32(cmd.ExecuteScalar());
                         // A missing table is not an error here: the method returns without setting
                         // LastException.
                         if (isUtilityStatusTableAvailable == 0) return;
@@ -179,8 +178,7 @@ namespace ReaderUtils
                 {
                     using (var cmd = new MySqlCommand(sqlFindTable, conn))
                     {
-                        object result1 = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
-                        int utilityStatusCount = Convert.ToInt32(result1);
+                        int utilityStatusCount = Convert.ToInt32(await cmd.ExecuteScalarAsync().ConfigureAwait(false));
                         IsTableAvailable = utilityStatusCount == 1;
                     }
                 }

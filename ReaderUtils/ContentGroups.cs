@@ -55,7 +55,7 @@ namespace ReaderUtils
             bool ret = false;
             // Needs at least four fields split on ';'. A shorter or non-numeric value throws, and
             // the caller turns that into a false result.
-            string[] strSplitHash = correctHash.Split(';');
+            string[] strSplitHash = correctHash.Split(delimiter);
 
             int version = int.Parse(strSplitHash[VersionIndex].Substring(1));
             int iterations = int.Parse(strSplitHash[IterationIndex]);
@@ -249,10 +249,9 @@ namespace ReaderUtils
                                 // Reads the ID column, but the value is not used.
                                 reader.GetInt32(0);
                                 string storedHash = reader.GetString(1);
-                                bool passwordMatches = ValidatePassword(flowPassword, storedHash);
                                 // Returns false when the username is not found. When several rows
                                 // match, only the first row is checked.
-                                return passwordMatches;
+                                return ValidatePassword(flowPassword, storedHash);
                             }
                         }
                     }

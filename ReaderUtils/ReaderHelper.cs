@@ -16,7 +16,6 @@ namespace ReaderUtils
 		/// </summary>
 		public static String GetFirstIPaddress()
 		{
-			String firstIPAddress = String.Empty;
 			var host = Dns.GetHostEntry(Dns.GetHostName());
 			foreach (var ip in host.AddressList)
 			{
@@ -25,7 +24,7 @@ namespace ReaderUtils
 					return ip.ToString();
 				}
 			}
-			return firstIPAddress;
+			return String.Empty;
 		}
 
 		/// <summary>
